@@ -13,7 +13,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
     [ComVisible(true)]
     [Guid("5C5AF886-5FE3-4a9a-A8B4-9EC4645284FC")]
     [ClassInterface(ClassInterfaceType.AutoDual)]
-    public class PelreDexReadersAccess : IPelreDexReadersAccess
+    public class PelreDexReadersAccess : IPelreDexReadersAccess, IObjectSafety
     {
         private const int INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x1;
         private const int INTERFACESAFE_FOR_UNTRUSTED_DATA = 0x2;
@@ -207,17 +207,17 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
 
         void pinPad_CardRequestCompleteEvent(object sender, CardRequestCompleteEventArgs e)
         {
-            if (e.OpStatus == IPADStatus.IPAD_SUCCESS && e.CardStatus == CardStatus.CM_SUCCESS)
+            if (e.OpStatus == IPADStatus.OK && e.CardStatus == CardStatus.OK)
             {
                 lastPan = string.Empty;
 
-                if (e.card.Track1Status == IPADStatus.IPAD_SUCCESS && e.card.Track1 != null)
+                if (e.card.Track1Status == IPADStatus.OK && e.card.Track1 != null)
                     lastPan += Encoding.ASCII.GetString(e.card.Track1);
 
-                if (e.card.Track2Status == IPADStatus.IPAD_SUCCESS && e.card.Track2 != null)
+                if (e.card.Track2Status == IPADStatus.OK && e.card.Track2 != null)
                     lastPan += Encoding.ASCII.GetString(e.card.Track2);
 
-                if (e.card.Track3Status == IPADStatus.IPAD_SUCCESS && e.card.Track3 != null)
+                if (e.card.Track3Status == IPADStatus.OK && e.card.Track3 != null)
                     lastPan += Encoding.ASCII.GetString(e.card.Track3);
 
                 panStatus = "Success";
@@ -247,7 +247,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
 
         void pinPad_PINRequestCompleteEvent(object sender, PINRequestCompleteEventArgs e)
         {
-            if (e.OpStatus == IPADStatus.IPAD_SUCCESS)
+            if (e.OpStatus == IPADStatus.OK)
             {
                 lastPin = MakeHex(e.KSN, 0, e.KSN.Length)
                         + "," + MakeHex(e.EPB, 0, e.EPB.Length);
@@ -301,7 +301,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
         {
             if (isOpen)
             {
-                pinPad.RequestPIN(15, PinMsg.IPAD_PIN_MSG_ON_DISPLAY, 4, 8, Buzzer.IPAD_BUZZER_SHORT, 0);
+                pinPad.RequestPIN(15, PinMsg.EnterPin, 4, 8, Buzzer.SingleBeep, 0);
                 pinStatus = "Reading";
             }
         }
@@ -320,7 +320,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
         {
             if (isOpen)
             {
-                pinPad.RequestCard(20, (CardMsg)((int)CardMsg.CMNSH_TER_MSG_TO_DISP | (int)CardMsg.CM_TER_MSG_REQ_RETRY), Buzzer.IPAD_BUZZER_2_SHORT);
+                pinPad.RequestCard(20, (CardMsg)((int)CardMsg.PleaseSwipeCard | (int)CardMsg.PleaseSwipeAgain), Buzzer.DoubleBeep);
                 panStatus = "Reading";
             }
         }

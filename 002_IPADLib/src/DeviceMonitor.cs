@@ -46,6 +46,7 @@ namespace IPADLib
         public event DeviceRemovedEventHandler DeviceRemovedEvent;
 
         private IntPtr fHandle;
+        private IntPtr fNotifyHandle;
         private bool fDisposed = false;
         private bool fEnabled = false;
         /// <summary>
@@ -88,14 +89,14 @@ namespace IPADLib
         }
 
         /// <summary>
-        /// Unregisters once; fHandle is still zero if RegisterForEvents never ran, so the
+        /// Unregisters once; fNotifyHandle is still zero if RegisterForEvents never ran, so the
         /// unregister call then gets a zero handle.
         /// </summary>
         protected virtual void Dispose(bool aDisposing)
         {
             if (!fDisposed)
             {
-                NativeWin32.UnregisterForUsbEvents( fHandle );
+                NativeWin32.UnregisterForUsbEvents( fNotifyHandle );
             }
             fDisposed = true;
         }
@@ -124,7 +125,7 @@ namespace IPADLib
                 throw new DeviceMonitorException("Invalid handle!");
 
             fDisposed = false;
-            NativeWin32.RegisterForUsbEvents( fHandle, NativeWin32.HIDGuid );
+            fNotifyHandle = NativeWin32.RegisterForUsbEvents( fHandle, NativeWin32.HIDGuid );
             Enabled = true;
         }
 

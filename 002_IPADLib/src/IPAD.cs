@@ -239,6 +239,7 @@ namespace IPADLib
                         // The card is kept so a later track 3 report (0x23) can add to it; that
                         // case assumes a card report came first.
                         this.card = new CardData(track1, track2, track3);
+                        this.card.ParseData(data);
 
                         // no card swiped. we must manually ack this report.
                         if (track1 == 0 && track2 == 0)
