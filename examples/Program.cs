@@ -33,6 +33,13 @@ namespace ReadersExample
                         return Read(reader, reader.ReadPin, reader.GetPinReadStatus, reader.GetPin);
                     case "pan":
                         return Read(reader, reader.ReadPan, reader.GetPanReadStatus, reader.GetPan);
+                    case "ports":
+                        Console.WriteLine(reader.GetAvailablePort());
+                        return 0;
+                    case "bt90":
+                        Console.WriteLine("IsBT90DeviceReady: " + reader.IsBT90DeviceReady(args[1]));
+                        Console.WriteLine(reader.GetDataFromBT90(args[1]));
+                        return 0;
                 }
             }
             catch (Exception e)
@@ -41,7 +48,7 @@ namespace ReadersExample
                 return 1;
             }
 
-            Console.Error.WriteLine("usage: ReadersExample list|pin|pan");
+            Console.Error.WriteLine("usage: ReadersExample list|pin|pan|ports|bt90 PORT");
             return 2;
         }
 

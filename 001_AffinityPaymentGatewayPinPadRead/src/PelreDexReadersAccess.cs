@@ -404,12 +404,12 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
 			serialPort.Handshake = Handshake.RequestToSend;
 
             //wait for response
-            		while (serialPort.ReadExisting() == "")
+            		while (data == "")
             		{
                 		TimeSpan elapseTime = DateTime.Now - startTime;
                 		if (elapseTime.TotalMilliseconds > 10000) break;//time out after 10 seconds
 
-                		if (serialPort.ReadExisting() != "")
+                		if (serialPort.BytesToRead != 0)
                 		{
                     			Thread.Sleep(2000);//wait 2 second
                    			data = serialPort.ReadExisting();
