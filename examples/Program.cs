@@ -40,6 +40,17 @@ namespace ReadersExample
                         Console.WriteLine("IsBT90DeviceReady: " + reader.IsBT90DeviceReady(args[1]));
                         Console.WriteLine(reader.GetDataFromBT90(args[1]));
                         return 0;
+                    case "check":
+                        reader.OpenExcellaAndProcessCheck();
+                        Console.WriteLine("IsExcellaReady: " + reader.IsExcellaReady);
+                        if (!reader.IsExcellaReady)
+                            return 1;
+                        Console.WriteLine("DeviceName: " + reader.DeviceName);
+                        Console.WriteLine("MICR: " + reader.GetMICRFromExcella(null));
+                        Console.WriteLine("Front: " + reader.GetFrontImageSize() + " bytes " + reader.GetFrontImage());
+                        Console.WriteLine("Back: " + reader.GetBackImageSize() + " bytes " + reader.GetBackImage());
+                        reader.CloseExcella();
+                        return 0;
                 }
             }
             catch (Exception e)
@@ -48,7 +59,7 @@ namespace ReadersExample
                 return 1;
             }
 
-            Console.Error.WriteLine("usage: ReadersExample list|pin|pan|ports|bt90 PORT");
+            Console.Error.WriteLine("usage: ReadersExample list|pin|pan|ports|bt90 PORT|check");
             return 2;
         }
 
