@@ -24,7 +24,7 @@
 #define PAUSE_MS 200
 
 typedef struct { char path[256], serial[64], product[64]; unsigned short vid, pid, version; } device;
-typedef struct { int cmd; char kind[16]; int len; unsigned char data[INPUT_LENGTH]; } rule;
+typedef struct { int cmd; char kind[16]; unsigned char data[INPUT_LENGTH]; } rule;
 typedef struct report { struct report *next; struct timespec due; unsigned char data[INPUT_LENGTH]; } report;
 typedef struct handle { int closed, cancel; report *head, *tail; } handle;
 typedef struct { handle h; device *d; } open_device;
@@ -75,7 +75,7 @@ static void load(void)
             r->cmd = strcmp(a, "open") ? (int)strtol(a, NULL, 16) : -1;
             snprintf(r->kind, sizeof r->kind, "%s", b);
             memset(r->data, 0, sizeof r->data);
-            r->len = hexbytes(line + used, r->data, INPUT_LENGTH);
+            hexbytes(line + used, r->data, INPUT_LENGTH);
         }
     }
     if (f) fclose(f);
