@@ -103,9 +103,9 @@ static void act(int cmd, device *d, open_device *only)
         if (!strcmp(r->kind, "status")) ack[1] = r->data[0];
         else if (!strcmp(r->kind, "feature")) memcpy(features[r->data[0]], r->data, FEATURE_LENGTH);
         else if (!strcmp(r->kind, "report"))
-            for (int i = 0; i < nhandles; i++) {
-                handle *h = &handles[i]->h;
-                if (h->closed || handles[i]->d != d || (only && handles[i] != only)) continue;
+            for (int j = 0; j < nhandles; j++) {
+                handle *h = &handles[j]->h;
+                if (h->closed || handles[j]->d != d || (only && handles[j] != only)) continue;
                 report *p = calloc(1, sizeof *p);
                 p->due = due;
                 memcpy(p->data, r->data, INPUT_LENGTH);
