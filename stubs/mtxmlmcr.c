@@ -5,8 +5,9 @@
  * The check in its feeder is micr.txt (the MICR line), front.tif and back.tif (the images);
  * without micr.txt there is no check and a scan fails. Options and documents are plain text,
  * one "Section/Key=Value" line each, "Section/Key#N=Value" for the Nth of a key; an image's URL
- * is the path of its file. Lengths passed in are buffer sizes and stay as they are, but for
- * MTMICRGetImage's, which gives back the bytes that it wrote.
+ * is the path of its file. MTMICRGetDevice's context is the device's index, from 0; the folder is
+ * the only device. Lengths passed in are buffer sizes; a call that gives back text sets its length
+ * to the text's, MTMICRGetImage to the bytes that it wrote, and MTMICRSetValue leaves it.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -72,7 +73,7 @@ static long filesize(const char *path)
 
 int MTMICRGetDevice(int context, char *name)
 {
-    if (!folder()) return ST_DEVICE_NOT_FOUND;
+    if (!folder() || context != 0) return ST_DEVICE_NOT_FOUND;
     strcpy(name, DEVICE);
     return ST_OK;
 }
@@ -110,14 +111,18 @@ int MTMICRGetValue(const char *doc, const char *section, const char *name, char 
 {
     char key[256];
     keyname(key, section, name, 0);
-    return get(doc, key, response, *length);
+    int status = get(doc, key, response, *length);
+    *length = (int)strlen(response);
+    return status;
 }
 
 int MTMICRGetIndexValue(const char *doc, const char *section, const char *name, int index, char *response, int *length)
 {
     char key[256];
     keyname(key, section, name, index);
-    return get(doc, key, response, *length);
+    int status = get(doc, key, response, *length);
+    *length = (int)strlen(response);
+    return status;
 }
 
 /* Reads the check in the feeder as the options say: its MICR line and, for each image asked
@@ -147,6 +152,7 @@ int MTMICRProcessCheck(const char *name, const char *options, char *response, in
         keyname(key, "ImageInfo", "ImageURL", i);
         set(response, key, path, *length);
     }
+    *length = (int)strlen(response);
     return ST_OK;
 }
 

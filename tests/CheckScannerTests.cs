@@ -26,10 +26,10 @@ namespace Tests
         [Fact]
         public void ScanGivesTheMICRLineAndBothImages()
         {
-            foreach (string[] check in new[] { new[] { "T123456780T 1234567O 1001", "front one", "back" }, new[] { "T021000021T 99887766O 2002", "front two!", "back two" } })
+            PelreDexReadersAccess control = new PelreDexReadersAccess();
+            foreach (string[] check in new[] { new[] { "T123456780T 1234567O 1001", "front one", "back" }, new[] { "T021000021T 99887766O 2002", "front two!", "back two" }, new[] { "T021000021T 99887766O 2003", "", "back three" } })
             {
                 Feed(check[0], check[1], check[2]);
-                PelreDexReadersAccess control = new PelreDexReadersAccess();
                 control.OpenExcellaAndProcessCheck();
                 Assert.Equal(new object[] { true, "Scanner1", check[0], check[1].Length, check[2].Length },
                              new object[] { control.IsExcellaReady, control.DeviceName, control.GetMICRFromExcella(null), control.GetFrontImageSize(), control.GetBackImageSize() });

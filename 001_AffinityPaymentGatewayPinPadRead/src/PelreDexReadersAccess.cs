@@ -117,7 +117,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
     	private string  strBackImageID;
     	private int nFrontImageSize;
     	private int nBackImageSize;
-    	private byte[] FrontImageFile;            // the image data to be saved
+    	private byte[] FrontImageFile = new byte[0];            // the image data to be saved
    	 /// <summary>
     	/// Property Name:  Image data buffer
     	/// Available:	Front or Back
@@ -140,7 +140,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
     	}
     
     
-    	private byte[] BackImageFile;            // the image data to be saved
+    	private byte[] BackImageFile = new byte[0];            // the image data to be saved
     	/// <summary>
     	/// Property Name:  Image data buffer
     	/// Available:	Front or Back
@@ -301,8 +301,8 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
         {
             if (isOpen)
             {
-                pinPad.RequestPIN(15, PinMsg.EnterPin, 4, 8, Buzzer.SingleBeep, 0);
                 pinStatus = "Reading";
+                pinPad.RequestPIN(15, PinMsg.EnterPin, 4, 8, Buzzer.SingleBeep, 0);
             }
         }
 
@@ -320,8 +320,8 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
         {
             if (isOpen)
             {
-                pinPad.RequestCard(20, (CardMsg)((int)CardMsg.PleaseSwipeCard | (int)CardMsg.PleaseSwipeAgain), Buzzer.DoubleBeep);
                 panStatus = "Reading";
+                pinPad.RequestCard(20, (CardMsg)((int)CardMsg.PleaseSwipeCard | (int)CardMsg.PleaseSwipeAgain), Buzzer.DoubleBeep);
             }
         }
 
@@ -352,6 +352,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
 	{
         	try
 		{
+			if (serialPort != null) CloseBT90();
 			serialPort = new SerialPort(port, 115200, Parity.None, 8, StopBits.One);  			
 		}
 		catch(Exception ex)
@@ -443,7 +444,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
         	strResponse.Capacity = 4096;
         	int nResponseLength = 4096;	// Length of the response string that will be returned in sResponse
 
-        	nStat = MTMICRGetDevice(MICR_ST_DEVICE_NOT_FOUND, strDeviceName);
+        	nStat = MTMICRGetDevice(0, strDeviceName);
        		if (nStat != MICR_ST_DEVICE_NOT_FOUND) // success
         	{
             		DeviceName = strDeviceName.ToString();
@@ -468,18 +469,21 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
                         			m_strDocInfo = strResponse.ToString();
 
                         // check the status of the command to determine whether the check is properly processed
+                        			nResponseLength = 4096;
                         			nStat = MTMICRGetValue(m_strDocInfo, "CommandStatus", "ReturnCode", strResponse, ref nResponseLength);
                         			string strResult = strResponse.ToString();
                         			int nResult = Convert.ToInt32(strResult);
                         			if (nResult == 0)
                         			{
                             // retrieve image information to construct the imageid
+                            				nResponseLength = 4096;
                             				nStat = MTMICRGetIndexValue(m_strDocInfo, "ImageInfo", "ImageSize", 1, strResponse, ref nResponseLength);
                             				strResult = strResponse.ToString();
                             				nFrontImageSize = Convert.ToInt32(strResult);
                             
                             				if (nFrontImageSize > 0)
                             				{
+								nResponseLength = 4096;
 								nStat = MTMICRGetIndexValue(m_strDocInfo, "ImageInfo", "ImageURL", 1, strResponse, ref nResponseLength);
                                					strFrontImageID = strResponse.ToString();//"MEMORY\n006A"
 
@@ -495,12 +499,14 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
                                 				}
                             				}
 
+                            				nResponseLength = 4096;
                             				nStat = MTMICRGetIndexValue(m_strDocInfo, "ImageInfo", "ImageSize", 2, strResponse, ref nResponseLength);
                             				strResult = strResponse.ToString();
                             				nBackImageSize = Convert.ToInt32(strResult);
                             
                             				if (nBackImageSize > 0)
                             				{
+								nResponseLength = 4096;
 								nStat = MTMICRGetIndexValue(m_strDocInfo, "ImageInfo", "ImageURL", 2, strResponse, ref nResponseLength);
                                 				strBackImageID = strResponse.ToString();//"MEMORY\n006A"
 
@@ -515,6 +521,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
                                     					BackImage = imageBuf;
                                 				}
                             				}
+                            				nResponseLength = 4096;
                             				nStat = MTMICRGetValue(m_strDocInfo, "DocInfo", "MICRRaw", strResponse, ref nResponseLength);
                             				strResult = strResponse.ToString();
                             				MicrData = strResult;
@@ -604,6 +611,10 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
         	m_strOptions = "";
         	m_strDocInfo = "";
         	MicrData = "";
+        	FrontImage = new byte[0];
+        	BackImage = new byte[0];
+        	FrontImageSize = 0;
+        	BackImageSize = 0;
     	}
 
     	/// <summary>

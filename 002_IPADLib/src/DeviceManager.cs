@@ -112,9 +112,8 @@ namespace IPADLib
                 {
                     string devicePath = GetDevicePath(hInfoSet, ref oInterface);
 
-                    // A null path from GetDevicePath throws here; the catch below wraps it as an
-                    // IPADException.
-                    if ((devicePath.IndexOf(strPath) >= 0))
+                    // An interface whose path can't be read (null) is skipped.
+                    if (devicePath != null && (devicePath.IndexOf(strPath) >= 0))
                     {
                         USBDevInfo dev = GetDeviceInfo(devicePath);
                         if (dev != null)

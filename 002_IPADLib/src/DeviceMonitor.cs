@@ -96,6 +96,7 @@ namespace IPADLib
         {
             if (!fDisposed)
             {
+                Enabled = false;
                 NativeWin32.UnregisterForUsbEvents( fNotifyHandle );
             }
             fDisposed = true;
