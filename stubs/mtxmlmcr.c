@@ -7,7 +7,7 @@
  * one "Section/Key=Value" line each, "Section/Key#N=Value" for the Nth of a key; an image's URL
  * is the path of its file. MTMICRGetDevice's context is the device's index, from 0; the folder is
  * the only device. Lengths passed in are buffer sizes; a call that gives back text sets its length
- * to the text's, MTMICRGetImage to the bytes that it wrote, and MTMICRSetValue leaves it.
+ * to the text's, MTMICRGetImage to the bytes that it wrote, and the Set calls leave it.
  */
 #include <stdio.h>
 #include <stdlib.h>
