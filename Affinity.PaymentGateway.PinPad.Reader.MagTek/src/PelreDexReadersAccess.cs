@@ -321,7 +321,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
             if (isOpen)
             {
                 panStatus = "Reading";
-                pinPad.RequestCard(20, (CardMsg)((int)CardMsg.PleaseSwipeCard | (int)CardMsg.PleaseSwipeAgain), Buzzer.DoubleBeep);
+                pinPad.RequestCard(20, CardMsg.PleaseSwipeCard | CardMsg.PleaseSwipeAgain, Buzzer.DoubleBeep);
             }
         }
 
@@ -623,13 +623,11 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
     	private int SetupOptions()
     	{
         	int nStat;
-        	StringBuilder sResponse;
         	int nResponseLength;
 
 
-        	StringBuilder strDetails = new StringBuilder();
-        	strDetails.Capacity = 4096;
-        	sResponse = strDetails;
+        	StringBuilder sResponse = new StringBuilder();
+        	sResponse.Capacity = 4096;
         	nResponseLength = 4096;			// Length of the response string
         
         	// use the MTMICRSetValue and MTMICRSetIndexValue to set up options, like HTTP, ENGLISH etc.
@@ -707,7 +705,7 @@ namespace Affinity.PaymentGateway.PinPad.Reader.MagTek
 
         	m_strOptions = sResponse.ToString();
         
-        	return (int)nStat;
+        	return nStat;
     	}
 	}
 

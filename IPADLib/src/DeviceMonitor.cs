@@ -159,7 +159,7 @@ namespace IPADLib
                         string lName = lInterface.Name.ToLower();
                         // Builds "vid_0801&pid_3004"; x4 pads each id to four lowercase hex
                         // digits, the form used in device paths.
-                        string usbString = String.Format("vid_{0:x4}&pid_{1:x4}", (ushort)0x0801, (ushort)0x3004);
+                        string usbString = String.Format("vid_{0:x4}&pid_{1:x4}", 0x0801, 0x3004);
                         if (lName.Contains(usbString))
                         {
                             DeviceMonitorEventArgs e = new DeviceMonitorEventArgs(lName); 

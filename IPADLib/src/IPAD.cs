@@ -212,8 +212,7 @@ namespace IPADLib
             }
             catch
             {
-                Exception e = new Exception("Could not find IPAD."); 
-                throw e;
+                throw new Exception("Could not find IPAD.");
             }            
         }
 
@@ -496,7 +495,7 @@ namespace IPADLib
 
             // Credit and Debit go out as the codes 0x67 and 0x68; any other value is sent as it
             // is.
-            if ((byte)amountType == 0)
+            if (amountType == AmountType.Credit)
             {
                 data[3] = 0x67;
             }
@@ -588,7 +587,7 @@ namespace IPADLib
         {
             byte[] data = new byte[14];
             data[0] = (byte)(frep.startsig);
-            data[1] = (byte)(id);
+            data[1] = id;
             SendCommand(data);
             // The reply is read into the same buffer, then byte 0 is overwritten before it is
             // returned.
@@ -629,7 +628,7 @@ namespace IPADLib
         {
             ASCIIEncoding enc = new ASCIIEncoding();
 
-            byte[] data = new byte[(int)IPAD.FeatureReportLength + 1];
+            byte[] data = new byte[IPAD.FeatureReportLength + 1];
             data[0] = 0x0E;
             data[1] = id;
             SendCommand(data);
@@ -647,15 +646,15 @@ namespace IPADLib
 
         public byte[] GetBinInfo(byte id)
         {
-            byte[] data = new byte[(int)IPAD.FeatureReportLength + 1];
+            byte[] data = new byte[IPAD.FeatureReportLength + 1];
             data[0] = 0x0E;
-            data[1] = (byte)(id);
+            data[1] = id;
             SendCommand(data);
             GetFeature(ref data);
 
             if (data[2] != 0)
             {
-                byte[] retbuf = new byte[(int)data[3]];
+                byte[] retbuf = new byte[data[3]];
                 Buffer.BlockCopy(data, 4, retbuf, 0, retbuf.Length);
                 return retbuf;
             }
@@ -665,7 +664,7 @@ namespace IPADLib
 
         public byte[] GetRandom()
         {
-            byte[] data = new byte[(int)IPAD.FeatureReportLength + 1];
+            byte[] data = new byte[IPAD.FeatureReportLength + 1];
 
             data[0] = 0x13;
             GetFeature(ref data);
@@ -678,7 +677,7 @@ namespace IPADLib
         {
             SendCert(0x15, msg);
 
-            byte[] data = new byte[(int)IPAD.FeatureReportLength + 1];
+            byte[] data = new byte[IPAD.FeatureReportLength + 1];
             data[0] = 0x0E;
             GetFeature(ref data);
             // The result is a little-endian 16-bit value at offset 4 of the reply.
