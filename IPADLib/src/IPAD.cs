@@ -290,21 +290,21 @@ namespace IPADLib
                     break;
 
                 case 0x27:	// SET_DISPLAY_EVENT input report
-                    byte reason1 = data[1];
+                    byte displayReason = data[1];
 
                     if (this.DisplayCompleteEvent != null)
                     {
-                        DisplayCompleteEventArgs e = new DisplayCompleteEventArgs(reason1);
+                        DisplayCompleteEventArgs e = new DisplayCompleteEventArgs(displayReason);
                         this.DisplayCompleteEvent(this, e);
                     }
                     break;
 
                 case 0x29:	// SET_TRAN_DATA_EVENT input report
-                    byte status1 = data[2];
+                    byte packetStatus = data[2];
 
                     // 0x63 ends a multi-packet block: the collected buffer is handed over, then
                     // the stream is closed.
-                    if (status1 == 0x63)
+                    if (packetStatus == 0x63)
                     {
                         DataBlockCompleteEventArgs e =
                         new DataBlockCompleteEventArgs(0, this.bigbuftype, this.bigbuf.ToArray());
@@ -312,7 +312,7 @@ namespace IPADLib
                         this.bigbuf.Close();
                     }
 
-                    else if (status1 == 0x00)
+                    else if (packetStatus == 0x00)
                     {
                         bigbuftype = data[1];
                         bigbufsts = data[3];
